@@ -5,9 +5,6 @@ namespace My {
     /// <summary>
     /// Class MyProject.
     /// </summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("MyTemplate", "14.0.0.0")]
-    [global::Microsoft.VisualBasic.CompilerServices.StandardModuleAttribute()]
-    [global::Microsoft.VisualBasic.HideModuleNameAttribute()]
     internal sealed partial class MyProject {
         /// <summary>
         /// Provides My.WebServices for the assembly containing the current type.
