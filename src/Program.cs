@@ -217,7 +217,7 @@ sealed class Program
         {
             Connected = 0;
         }
-        else if(connected)
+        else if(connected && result == 0)
         {
             Console.WriteLine("#EMPTY");
             Connected = 0;
@@ -331,8 +331,9 @@ sealed class Program
         catch(Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            // An exception after connecting returns 3 without printing anything. The finally block
-            // still re-enables the device and disconnects.
+            // An exception prints its message and returns 3. The finally block still re-enables the
+            // device and disconnects.
+            Console.WriteLine("#ERR " + ex.Message);
             Connected = 3;
             ProjectData.ClearProjectError();
             return Connected;

@@ -109,6 +109,11 @@ public class JobTests
     {
         var result = ReadDevice("legacy", "7\t2024-01-05 08:00:09\t0", "8\t24-1-5 17:3:5\t1");
         Assert.Equal(("#CONNECTED\n#OK\nPin\tTime\tStatus\n7\t2024-01-05 08:00:00\t0\n8\t2024-01-05 17:03:00\t1\n", 0), result);
+
+        // The legacy calls carry the Pin as a number, so a Pin that is not one makes them throw.
+        var error = ReadDevice("legacy", "A7\t2024-01-05 08:00:09\t0");
+        Assert.Equal(3, error.ExitCode);
+        Assert.StartsWith("#CONNECTED\n#ERR ", error.Output);
     }
 
     [Theory]
