@@ -43,7 +43,6 @@ sealed class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        int Main;
         try{
             if(args == null || args.Length < 2)
             {
@@ -79,11 +78,9 @@ sealed class Program
         }catch(Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            Exception err = ex;
-            Console.WriteLine("#ERR " + err.Message);
-            Main = 3;
+            Console.WriteLine("#ERR " + ex.Message);
             ProjectData.ClearProjectError();
-            return Main;
+            return 3;
         }
     }
 
@@ -140,7 +137,7 @@ sealed class Program
     [SecurityCritical]
     private static int ReadDevice(string ip, int port, int machineNo)
     {
-        int Connected = 0;
+        int exitCode = 0;
         IntPtr handle = IntPtr.Zero;
         var connected = false;
 
@@ -178,14 +175,12 @@ sealed class Program
         }catch(Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            Exception err = ex;
             // Errors after connecting are swallowed so the older library still gets a try.
             if(!connected)
             {
-                Console.WriteLine("#ERR " + err.Message);
-                Connected = 3;
+                Console.WriteLine("#ERR " + ex.Message);
                 ProjectData.ClearProjectError();
-                return Connected;
+                return 3;
             }
             ProjectData.ClearProjectError();
         }finally
@@ -215,31 +210,30 @@ sealed class Program
         // 1 means rows were printed. 2 means ReadOldDevice already printed "#EMPTY".
         if(result == 1 || result == 2)
         {
-            Connected = 0;
+            exitCode = 0;
         }
         else if(connected && result == 0)
         {
             Console.WriteLine("#EMPTY");
-            Connected = 0;
+            exitCode = 0;
         }
         else if(result == 3)
         {
-            Connected = 3;
+            exitCode = 3;
         }
         else
         {
             Console.WriteLine("#ERR connect");
-            Connected = 2;
+            exitCode = 2;
         }
 
-        return Connected;
+        return exitCode;
     }
 
     [HandleProcessCorruptedStateExceptions]
     [SecurityCritical]
     private static int ReadOldDevice(string ip, int port, int machineNo)
     {
-        int Connected;
         CZKEMClass sdk = null;
         try
         {
@@ -250,8 +244,7 @@ sealed class Program
             // Returns 0 without output, and the caller chooses the message.
             if(!connected)
             {
-                Connected = 0;
-                return Connected;
+                return 0;
             }
 
             if(!pullAlreadyAnnounced)
@@ -319,14 +312,12 @@ sealed class Program
             if(count == 0)
             {
                 Console.WriteLine("#EMPTY");
-                Connected = 2;
-                return Connected;
+                return 2;
             }
 
             Console.WriteLine("#OK");
             Console.Write(body.ToString());
-            Connected = 1;
-            return Connected;
+            return 1;
         }
         catch(Exception ex)
         {
@@ -334,9 +325,8 @@ sealed class Program
             // An exception prints its message and returns 3. The finally block still re-enables the
             // device and disconnects.
             Console.WriteLine("#ERR " + ex.Message);
-            Connected = 3;
             ProjectData.ClearProjectError();
-            return Connected;
+            return 3;
         }
         finally
         {
@@ -397,7 +387,6 @@ sealed class Program
 
     private static int AppendSsrLogs(CZKEMClass sdk, int machineNo, StringBuilder body)
     {
-        int AppendSsrLogs;
         int count = 0;
         var enrollNum = "";
         int year, month, day, hour, minute, second, workcode = default, inOutMode, verifyMode;
@@ -411,13 +400,11 @@ sealed class Program
             }
         }
 
-        AppendSsrLogs = count;
-        return AppendSsrLogs;
+        return count;
     }
 
     private static int AppendLegacyLogs(CZKEMClass sdk, int machineNo, StringBuilder body)
     {
-        int AppendLegacyLogs;
         int count = 0;
         int tMachineNo = default, enrollNum = default, eMachineNo = default, verifyMode = default, inOutMode = default, year = default, month = default, day = default, hour = default, minute = default;
         while(sdk.GetGeneralLogData(machineNo, ref tMachineNo, ref enrollNum, ref eMachineNo, ref verifyMode, ref inOutMode, ref year, ref month, ref day, ref hour, ref minute))
@@ -429,13 +416,11 @@ sealed class Program
             }
         }
 
-        AppendLegacyLogs = count;
-        return AppendLegacyLogs;
+        return count;
     }
 
     private static bool AppendPunch(StringBuilder body, string enrollNo, int year, int month, int day, int hour, int minute, int second, int inOutMode)
     {
-        bool AppendPunch;
         // Two-digit years map to 20xx, for example 24 becomes 2024. Year 0 stays 0 and is rejected
         // below.
         if(year > 0 && year < 100)
@@ -447,8 +432,7 @@ sealed class Program
         // month, so 31 February passes.
         if(year < 1900 || month < 1 || month > 12 || day < 1 || day > 31)
         {
-            AppendPunch = false;
-            return AppendPunch;
+            return false;
         }
 
         // Negative values are clamped to 0. Values above range are not capped, so hour 25 prints
@@ -472,16 +456,14 @@ sealed class Program
         body.Append(second.ToString("00"));
         body.Append("\t");
         body.AppendLine(inOutMode.ToString());
-        AppendPunch = true;
 
-        return AppendPunch;
+        return true;
     }
 
     [HandleProcessCorruptedStateExceptions]
     [SecurityCritical]
     private static string ReadTable(IntPtr handle, string tableName, string fieldList)
     {
-        string ReadTable;
         // Tries 256 KiB, then 1 MiB, then 4 MiB. A return of -2 moves on to the next size. If all
         // three return -2, the result is "".
         int[] bufferSizes = new [] { 262144, 1048576, 4194304 };
@@ -512,11 +494,9 @@ sealed class Program
                     }
                     if(retVal < 0 || string.IsNullOrWhiteSpace(sb.ToString()))
                     {
-                        ReadTable = "";
-                        return ReadTable;
+                        return "";
                     }
-                    ReadTable = sb.ToString().Trim();
-                    return ReadTable;
+                    return sb.ToString().Trim();
                 }
 
                 var body = Marshal.PtrToStringAnsi(buffer);
@@ -528,17 +508,14 @@ sealed class Program
                 }
                 if(string.IsNullOrWhiteSpace(body))
                 {
-                    ReadTable = "";
-                    return ReadTable;
+                    return "";
                 }
-                ReadTable = body.Trim();
-                return ReadTable;
+                return body.Trim();
             }catch(Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                ReadTable = "";
                 ProjectData.ClearProjectError();
-                return ReadTable;
+                return "";
             }finally
             {
                 // Runs on every exit, including continue, so each size's buffer is freed before
@@ -549,8 +526,7 @@ sealed class Program
                 }
             }
         }
-        ReadTable = "";
 
-        return ReadTable;
+        return "";
     }
 }
