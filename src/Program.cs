@@ -6,7 +6,6 @@ using System.Security;
 using System.Text;
 using System.Threading;
 using zkemkeeper;
-using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 
 /// <summary>
@@ -17,22 +16,22 @@ using Microsoft.VisualBasic.CompilerServices;
 [StandardModule]
 sealed class Program
 {
-    [global::System.Runtime.InteropServices.DllImport("plcommpro.dll", EntryPoint="Connect", CharSet=global::System.Runtime.InteropServices.CharSet.Ansi)]
+    [DllImport("plcommpro.dll", EntryPoint="Connect", CharSet=CharSet.Ansi)]
     private static extern IntPtr PullConnect(string parameters);
 
-    [global::System.Runtime.InteropServices.DllImport("plcommpro.dll", EntryPoint="Disconnect")]
+    [DllImport("plcommpro.dll", EntryPoint="Disconnect")]
     private static extern void PullDisconnect(IntPtr handle);
 
-    [global::System.Runtime.InteropServices.DllImport("plcommpro.dll", EntryPoint="GetDeviceData", CharSet=global::System.Runtime.InteropServices.CharSet.Ansi)]
-    private static extern int PullGetDeviceData(IntPtr handle, global::System.Text.StringBuilder buffer, int bufferSize, string tableName, string fieldNames, string filter, string options);
+    [DllImport("plcommpro.dll", EntryPoint="GetDeviceData", CharSet=CharSet.Ansi)]
+    private static extern int PullGetDeviceData(IntPtr handle, StringBuilder buffer, int bufferSize, string tableName, string fieldNames, string filter, string options);
 
-    [global::System.Runtime.InteropServices.DllImport("plcommpro.dll", EntryPoint="GetDeviceData", CharSet=global::System.Runtime.InteropServices.CharSet.Ansi)]
+    [DllImport("plcommpro.dll", EntryPoint="GetDeviceData", CharSet=CharSet.Ansi)]
     private static extern int PullGetDeviceDataPtr(IntPtr handle, IntPtr buffer, int bufferSize, string tableName, string fieldNames, string filter, string options);
 
-    [global::System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint="SetDllDirectory", CharSet=global::System.Runtime.InteropServices.CharSet.Unicode, SetLastError=true)]
+    [DllImport("kernel32.dll", EntryPoint="SetDllDirectory", CharSet=CharSet.Unicode, SetLastError=true)]
     private static extern bool SetDllDirectory(string lpPathName);
 
-    [global::System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint="LoadLibrary", CharSet=global::System.Runtime.InteropServices.CharSet.Unicode, SetLastError=true)]
+    [DllImport("kernel32.dll", EntryPoint="LoadLibrary", CharSet=CharSet.Unicode, SetLastError=true)]
     private static extern IntPtr LoadLibrary(string lpFileName);
     /// <summary>
     /// Set once the pull connection succeeds, so the fallback path does not print a second
@@ -91,7 +90,7 @@ sealed class Program
         // then the system folder. The first folder whose plcommpro.dll loads ends the search.
         var dirs = new []{
             Path.Combine(baseDir, "PullSdk", "x86"),
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86)),
+            Environment.GetFolderPath(Environment.SpecialFolder.SystemX86),
             Environment.SystemDirectory
         };
 
