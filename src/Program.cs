@@ -72,7 +72,7 @@ sealed class Program
 
             // Must run before the first PullConnect call, because DllImport resolves plcommpro.dll
             // when it is first used.
-            LoadX86Sdk();
+            LoadPullSdk();
             return ReadDevice(ip, port, machineNo);
         }catch(Exception ex)
         {
@@ -83,7 +83,7 @@ sealed class Program
         }
     }
 
-    private static void LoadX86Sdk()
+    private static void LoadPullSdk()
     {
         var baseDir = AppDomain.CurrentDomain.BaseDirectory;
         // Search order is the bundled folder beside the executable, then the 32-bit system folder,
