@@ -7,8 +7,8 @@ using System.Net.Sockets;
 using Xunit;
 
 /// <summary>
-/// The jobs of DESIGN.md, each run as a user does: the device stand-in and Program.exe as processes
-/// on a free loopback port.
+/// What Program.exe is used for, each run as a user does: the device stand-in and Program.exe as
+/// processes on a free loopback port.
 /// </summary>
 public class JobTests
 {
